@@ -1,0 +1,9 @@
+namespace DradeTix.Core;
+
+public enum AccountRegistrationState
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Failed
+}

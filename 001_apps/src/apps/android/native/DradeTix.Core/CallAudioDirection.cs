@@ -1,0 +1,7 @@
+namespace DradeTix.Core;
+
+public enum CallAudioDirection
+{
+    Outbound,
+    Inbound
+}

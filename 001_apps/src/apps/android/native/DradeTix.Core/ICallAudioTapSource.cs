@@ -1,0 +1,6 @@
+namespace DradeTix.Core;
+
+public interface ICallAudioTapSource
+{
+    event Action<CallAudioFrame> AudioFrameAvailable;
+}

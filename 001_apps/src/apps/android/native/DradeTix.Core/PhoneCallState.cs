@@ -1,0 +1,10 @@
+namespace DradeTix.Core;
+
+public enum PhoneCallState
+{
+    Idle,
+    Dialing,
+    Ringing,
+    Connected,
+    Disconnecting
+}

@@ -1,0 +1,9 @@
+namespace DradeTix.Core;
+
+public enum PhoneCallTermination
+{
+    AlreadyEnded,
+    Declined,
+    Cancelled,
+    Ended
+}

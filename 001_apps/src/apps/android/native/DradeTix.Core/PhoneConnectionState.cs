@@ -1,0 +1,8 @@
+namespace DradeTix.Core;
+
+public enum PhoneConnectionState
+{
+    Disconnected,
+    Connecting,
+    Connected
+}

@@ -1,0 +1,7 @@
+namespace DradeTix.Core;
+
+public sealed record SharedVoicemailSnapshot(
+    string AccountId,
+    string MailboxId,
+    string Revision,
+    IReadOnlyList<SharedVoicemailMessage> Messages);

@@ -1,0 +1,2 @@
+namespace DradeTix.CrmBridge;
+public enum CrmContactActionState { None, NewContact, ExistingContact, ReviewRequired }
