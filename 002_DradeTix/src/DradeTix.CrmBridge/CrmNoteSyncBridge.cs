@@ -148,7 +148,7 @@ public sealed class CrmNoteSyncBridge : DradeTix.Domain.ICrmNoteSyncBridge
     private static string? ValidateLocalBinding(DradeTix.Domain.QueuedCrmNote note, bool requireRevision)
     {
         if (string.IsNullOrWhiteSpace(note.AccountId)) return "IDENTITY_ACCOUNT_ID_MISSING";
-        if (note.Match.State != DradeTix.Domain.CrmMatchState.Exact) return "IDENTITY_MATCH_NOT_EXACT";
+        if (note.Match.State != DradeTix.Domain.CrmMatchState.Matched) return "IDENTITY_MATCH_NOT_EXACT";
         if (note.Match.Primary is null || !string.Equals(note.Match.Primary.AccountId, note.AccountId, StringComparison.OrdinalIgnoreCase)) return "IDENTITY_ACCOUNT_MISMATCH";
         if (string.IsNullOrWhiteSpace(note.OperationKey)) return "IDENTITY_OPERATION_KEY_MISSING";
         if (string.IsNullOrWhiteSpace(note.CallRelationId)) return "CALL_RELATION_MISSING";

@@ -16,7 +16,7 @@ public static class ContactSaveStateMachine
             ? CrmContactLinkageState.Linked
             : addToCrm
                 ? CrmContactLinkageState.ReviewPending
-                : CrmContactLinkageState.NotRequested;
+                : CrmContactLinkageState.None;
         return contact with
         {
             LocalPersistenceState = LocalContactPersistenceState.SavedLocal,

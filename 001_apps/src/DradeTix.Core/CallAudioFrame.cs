@@ -1,0 +1,3 @@
+namespace DradeTix.Core;
+
+public sealed record CallAudioFrame(CallAudioDirection Direction, byte[] Pcm);
