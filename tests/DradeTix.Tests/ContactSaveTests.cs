@@ -27,6 +27,8 @@ public class ContactSaveTests
         Assert.Equal("REN-1001", linked.LinkedCrmAccountId);
         Assert.Equal("Linked to CRM", ContactSaveStateMachine.StatusText(linked, CrmMatchState.Unmatched));
         Assert.Equal(("Giulia", "Hotel"), (linked.EffectiveName, linked.Category));
+        Assert.Equal(CrmContactLinkageState.Linked, ContactSaveStateMachine.AfterGovernedCrmResult(
+            SavedForReview("347 123 4567"), new(true, true, "REN-1002", "+39 347 123 4567")).CrmLinkageState);
     }
 
     [Fact]

@@ -84,4 +84,24 @@ public class CrmBridgeTests
         Assert.Contains("\"syncStatus\": \"review_required\"", await File.ReadAllTextAsync(paths.CrmNotesPath));
         Assert.Equal("CRM_BRIDGE_NOT_CONFIGURED", (await queue.BindCurrentIdentityAsync(Note)).IdentityBindingReason);
     }
+
+    sealed class BridgeFailingOn(string text) : ICrmNoteSyncBridge
+    {
+        public Task<CrmNoteIdentityCapture> CaptureIdentityAsync(QueuedCrmNote note, CancellationToken cancellationToken = default)
+            => throw new NotSupportedException();
+
+        public Task<CrmNoteSyncResult> SyncAsync(QueuedCrmNote note, CancellationToken cancellationToken = default)
+            => note.Note == text ? throw new HttpRequestException() : Task.FromResult(new CrmNoteSyncResult(true, true, "synced", "CRM_RECEIPT_DURABLE", note.OperationKey!));
+    }
+
+    [Fact]
+    public async Task RecoveryGoesOnPastANoteWhoseSyncThrows()
+    {
+        var paths = new DialerDataPaths(Directory.CreateTempSubdirectory().FullName, "http://127.0.0.1:5080/");
+        await new CrmReviewQueue(paths).QueueNoteAsync(Note);
+        await new CrmReviewQueue(paths).QueueNoteAsync(Note with { Note = "Network down" });
+
+        var results = await new CrmReviewQueue(paths, new BridgeFailingOn("Network down")).RecoverPendingNotesAsync();
+        Assert.Equal(["CRM_BRIDGE_UNEXPECTED_FAILURE", "CRM_RECEIPT_DURABLE"], results.Select(result => result.Reason));
+    }
 }

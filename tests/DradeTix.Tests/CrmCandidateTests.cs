@@ -31,11 +31,16 @@ public class CrmCandidateTests
         Assert.Equal(("2026-12-20", "IT1001"), (call.Task!.DueDate, call.Task.CustomerCode));
 
         var planned = CrmCandidateFactory.ForFollowUp(followUp);
-        Assert.Equal(("Call back", "2026-12-20", "IT1001"), (planned.Task!.Title, planned.Task.DueDate, planned.Task.CustomerCode));
+        Assert.Equal(("Call back", "2026-12-20 10:00", "IT1001"), (planned.Task!.Title, planned.Task.Due, planned.Task.CustomerCode));
+        Assert.NotEqual(planned.Task.Id, CrmCandidateFactory.ForFollowUp(followUp with { DueTime = "15:00" }).Task!.Id);
         Assert.Equal(planned.Note!.Id, planned.Timeline.NoteId);
         Assert.Null(CrmCandidateFactory.ForNote(note).Task);
         Assert.Null(CrmCandidateFactory.ForFollowUp(followUp with { Note = "" }).Note);
         Assert.Null(CrmCandidateFactory.ForCallReview(review with { CreateTask = false }).Task);
+
+        var longNote = note with { AccountName = "Hotel Bellavista Grand Resort and Spa on the Amalfi Coast" };
+        Assert.NotEqual(CrmCandidateFactory.ForNote(longNote).Note!.Id,
+            CrmCandidateFactory.ForNote(longNote with { CreatedAt = Started.AddHours(1) }).Note!.Id);
     }
 
     [Fact]

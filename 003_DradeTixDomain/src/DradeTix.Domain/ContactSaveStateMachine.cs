@@ -110,6 +110,8 @@ public static class ContactSaveStateMachine
         var digits = new string(value.Where(char.IsDigit).ToArray());
         if (digits.StartsWith("0039", StringComparison.Ordinal))
             return "39" + digits[4..];
+        if (digits.Length is 9 or 10 && digits[0] == '3' && !digits.StartsWith("390", StringComparison.Ordinal))
+            return "39" + digits;
         return digits.StartsWith("39", StringComparison.Ordinal)
              ? digits
             : digits.StartsWith("0", StringComparison.Ordinal) &&

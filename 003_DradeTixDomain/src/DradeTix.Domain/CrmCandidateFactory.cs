@@ -257,7 +257,7 @@ public static partial class CrmCandidateFactory
     {
         if (System.DateTime.TryParse(due, out var parsed))
         {
-            return parsed.ToString("yyyy-MM-dd");
+            return parsed.ToString(parsed.TimeOfDay == System.TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm");
         }
 
         return string.IsNullOrWhiteSpace(due) ? System.DateTime.Today.ToString("yyyy-MM-dd") : due.Trim();
@@ -311,7 +311,9 @@ public static partial class CrmCandidateFactory
             seed = System.Guid.NewGuid().ToString("N");
         }
 
-        return seed.Length <= 72 ? seed : seed[..72];
+        return seed.Length <= 72
+            ? seed
+            : $"{seed[..55]}-{System.Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(seed)))[..16].ToLowerInvariant()}";
     }
 
     private static string NormalizeKey(string value)

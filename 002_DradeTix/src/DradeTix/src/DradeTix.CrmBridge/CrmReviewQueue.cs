@@ -133,7 +133,15 @@ public sealed class CrmReviewQueue(DialerDataPaths paths, ICrmNoteSyncBridge not
             foreach (var note in current.Where(item => !string.Equals(item.SyncStatus, "synced", StringComparison.OrdinalIgnoreCase)).ToList())
             {
                 var prepared = CrmNoteIdentity.Prepare(note, paths.CrmNotesPath) with { LastSyncAttemptAt = DateTimeOffset.UtcNow };
-                var result = await noteBridge.SyncAsync(prepared, cancellationToken);
+                CrmNoteSyncResult result;
+                try
+                {
+                    result = await noteBridge.SyncAsync(prepared, cancellationToken);
+                }
+                catch
+                {
+                    result = new CrmNoteSyncResult(true, false, "review_required", "CRM_BRIDGE_UNEXPECTED_FAILURE", prepared.OperationKey ?? string.Empty);
+                }
                 var updated = prepared with
                 {
                     ReviewStatus = result.CrmSynced ? "synced" : "needs_review",
