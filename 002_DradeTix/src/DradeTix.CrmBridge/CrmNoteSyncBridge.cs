@@ -1,15 +1,16 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using DradeTix.Domain;
 
 namespace DradeTix.CrmBridge;
 
-public sealed class CrmNoteSyncBridge : DradeTix.Domain.ICrmNoteSyncBridge
+public sealed class CrmNoteSyncBridge : ICrmNoteSyncBridge
 {
     private ICrmDeltaAuthority authority;
     public CrmNoteSyncBridge(ICrmDeltaAuthority authority) { this.authority = authority; }
 
-    public async Task<DradeTix.Domain.CrmNoteIdentityCapture> CaptureIdentityAsync(DradeTix.Domain.QueuedCrmNote note, CancellationToken cancellationToken = default)
+    public async Task<CrmNoteIdentityCapture> CaptureIdentityAsync(QueuedCrmNote note, CancellationToken cancellationToken = default)
     {
         var local = ValidateLocalBinding(note, false);
         if (local is not null) return new(false, local, null, null);
@@ -26,7 +27,7 @@ public sealed class CrmNoteSyncBridge : DradeTix.Domain.ICrmNoteSyncBridge
         return new(true, "IDENTITY_REVISION_CAPTURED", revision, submission.PayloadSha256);
     }
 
-    public async Task<DradeTix.Domain.CrmNoteSyncResult> SyncAsync(DradeTix.Domain.QueuedCrmNote note, CancellationToken cancellationToken = default)
+    public async Task<CrmNoteSyncResult> SyncAsync(QueuedCrmNote note, CancellationToken cancellationToken = default)
     {
         var operationKey = note.OperationKey?.Trim() ?? string.Empty;
         var local = ValidateLocalBinding(note, false);
@@ -77,7 +78,7 @@ public sealed class CrmNoteSyncBridge : DradeTix.Domain.ICrmNoteSyncBridge
         catch { return await TryRecoverReceiptAsync(note, operationKey, submission.PayloadSha256, cancellationToken) ?? Block(note, "CRM_AUTHORITY_UNAVAILABLE", submission.PayloadSha256); }
     }
 
-    private async Task<DradeTix.Domain.CrmNoteSyncResult?> TryRecoverReceiptAsync(DradeTix.Domain.QueuedCrmNote note, string operationKey, string expectedPayloadSha256, CancellationToken cancellationToken)
+    private async Task<CrmNoteSyncResult?> TryRecoverReceiptAsync(QueuedCrmNote note, string operationKey, string expectedPayloadSha256, CancellationToken cancellationToken)
     {
         try
         {
@@ -91,7 +92,7 @@ public sealed class CrmNoteSyncBridge : DradeTix.Domain.ICrmNoteSyncBridge
         catch { return Block(note, "CRM_AUTHORITY_UNAVAILABLE", expectedPayloadSha256); }
     }
 
-    private static bool TryBuildDeltaRow(DradeTix.Domain.QueuedCrmNote note, JsonObject sourceRow, string rowVersion, out JsonObject? row, out string reason)
+    private static bool TryBuildDeltaRow(QueuedCrmNote note, JsonObject sourceRow, string rowVersion, out JsonObject? row, out string reason)
     {
         row = sourceRow.DeepClone().AsObject();
         reason = string.Empty;
@@ -145,10 +146,10 @@ public sealed class CrmNoteSyncBridge : DradeTix.Domain.ICrmNoteSyncBridge
         return current.AddTicks(bounded).ToString("O");
     }
 
-    private static string? ValidateLocalBinding(DradeTix.Domain.QueuedCrmNote note, bool requireRevision)
+    private static string? ValidateLocalBinding(QueuedCrmNote note, bool requireRevision)
     {
         if (string.IsNullOrWhiteSpace(note.AccountId)) return "IDENTITY_ACCOUNT_ID_MISSING";
-        if (note.Match.State != DradeTix.Domain.CrmMatchState.Matched) return "IDENTITY_MATCH_NOT_EXACT";
+        if (note.Match.State != CrmMatchState.Matched) return "IDENTITY_MATCH_NOT_EXACT";
         if (note.Match.Primary is null || !string.Equals(note.Match.Primary.AccountId, note.AccountId, StringComparison.OrdinalIgnoreCase)) return "IDENTITY_ACCOUNT_MISMATCH";
         if (string.IsNullOrWhiteSpace(note.OperationKey)) return "IDENTITY_OPERATION_KEY_MISSING";
         if (string.IsNullOrWhiteSpace(note.CallRelationId)) return "CALL_RELATION_MISSING";
@@ -156,7 +157,7 @@ public sealed class CrmNoteSyncBridge : DradeTix.Domain.ICrmNoteSyncBridge
         return null;
     }
 
-    private static string? ValidateAuthorityTarget(DradeTix.Domain.QueuedCrmNote note, IReadOnlyList<JsonObject> matches, out JsonObject? row)
+    private static string? ValidateAuthorityTarget(QueuedCrmNote note, IReadOnlyList<JsonObject> matches, out JsonObject? row)
     {
         row = null;
         if (matches.Count == 0) return "IDENTITY_ACCOUNT_NOT_FOUND";
@@ -171,7 +172,7 @@ public sealed class CrmNoteSyncBridge : DradeTix.Domain.ICrmNoteSyncBridge
         return null;
     }
 
-    private static DradeTix.Domain.CrmNoteSyncResult Block(DradeTix.Domain.QueuedCrmNote note, string reason, string? payloadSha256 = null)
+    private static CrmNoteSyncResult Block(QueuedCrmNote note, string reason, string? payloadSha256 = null)
         => new(true, false, "review_required", reason, note.OperationKey ?? string.Empty, null, null, null, false, payloadSha256 ?? note.CrmPayloadSha256);
     private static string StringValue(JsonObject item, string key) => item[key]?.GetValue<string>() ?? string.Empty;
     private static JsonArray EnsureArray(JsonObject row, string key) { if (row[key] is JsonArray array) return array; array = new JsonArray(); row[key] = array; return array; }

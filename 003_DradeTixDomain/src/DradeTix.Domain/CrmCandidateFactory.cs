@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace DradeTix.Domain;
@@ -109,7 +111,7 @@ public static partial class CrmCandidateFactory
     private static CrmNoteCandidate BuildNoteCandidate(
         CrmAccountBinding binding,
         string text,
-        System.DateTime timestamp,
+        DateTime timestamp,
         string action)
     {
         var idempotencyKey = StableSeed(action, binding.AccountId, binding.AccountName, binding.Phone, timestamp.ToString("O"));
@@ -140,7 +142,7 @@ public static partial class CrmCandidateFactory
         CrmAccountBinding binding,
         string? noteId,
         string idempotencySeed,
-        System.DateTime timestamp,
+        DateTime timestamp,
         string type,
         string channel,
         string summary,
@@ -211,7 +213,7 @@ public static partial class CrmCandidateFactory
 
     private static string ComposeCallNote(PostCallReview review)
     {
-        var parts = new System.Collections.Generic.List<string>
+        var parts = new List<string>
         {
             $"Call outcome: {review.Outcome}.",
             $"Direction: {review.Direction}.",
@@ -231,11 +233,11 @@ public static partial class CrmCandidateFactory
         return string.Join(" ", parts);
     }
 
-    private static System.Collections.Generic.IReadOnlyDictionary<string, string> SourceRef(
+    private static IReadOnlyDictionary<string, string> SourceRef(
         CrmAccountBinding binding,
         string action)
     {
-        return new System.Collections.Generic.Dictionary<string, string>
+        return new Dictionary<string, string>
         {
             ["source"] = Source,
             ["action"] = action,
@@ -255,12 +257,12 @@ public static partial class CrmCandidateFactory
 
     private static string NormalizeDueDate(string due)
     {
-        if (System.DateTime.TryParse(due, out var parsed))
+        if (DateTime.TryParse(due, out var parsed))
         {
-            return parsed.ToString(parsed.TimeOfDay == System.TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm");
+            return parsed.ToString(parsed.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm");
         }
 
-        return string.IsNullOrWhiteSpace(due) ? System.DateTime.Today.ToString("yyyy-MM-dd") : due.Trim();
+        return string.IsNullOrWhiteSpace(due) ? DateTime.Today.ToString("yyyy-MM-dd") : due.Trim();
     }
 
     private static string JoinDateTime(string date, string time)
@@ -308,12 +310,12 @@ public static partial class CrmCandidateFactory
 
         if (string.IsNullOrWhiteSpace(seed))
         {
-            seed = System.Guid.NewGuid().ToString("N");
+            seed = Guid.NewGuid().ToString("N");
         }
 
         return seed.Length <= 72
             ? seed
-            : $"{seed[..55]}-{System.Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(seed)))[..16].ToLowerInvariant()}";
+            : $"{seed[..55]}-{Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(seed)))[..16].ToLowerInvariant()}";
     }
 
     private static string NormalizeKey(string value)

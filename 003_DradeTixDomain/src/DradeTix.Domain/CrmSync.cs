@@ -1,6 +1,5 @@
 namespace DradeTix.Domain;
 
-using System.Security.Cryptography;
 using System.Text.Json.Serialization;
 
 public sealed record QueuedCrmNote(

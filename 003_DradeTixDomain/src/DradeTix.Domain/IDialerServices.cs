@@ -61,7 +61,7 @@ public enum CallTranscriptionStatus
 
 public interface ICallTranscriptionService
 {
-    event System.Action<CallTranscriptionJob>? JobUpdated;
+    event Action<CallTranscriptionJob>? JobUpdated;
     Task ResumePendingAsync(CancellationToken cancellationToken = default);
     Task<CallTranscriptionJob> EnqueueAsync(CallTranscriptionRequest request, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<CallTranscriptionJob>> LoadAsync(CancellationToken cancellationToken = default);

@@ -5,7 +5,7 @@ namespace DradeTix.Domain;
 public sealed record PostCallReview(
     string ContactName,
     string Phone,
-    System.DateTime StartedAt,
+    DateTime StartedAt,
     string Direction,
     string Outcome,
     int DurationSeconds,
