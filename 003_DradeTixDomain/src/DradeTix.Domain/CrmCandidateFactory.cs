@@ -68,15 +68,15 @@ public static partial class CrmCandidateFactory
         return new CrmCandidateSet(binding, note, timeline, task, ReviewStatus, false);
     }
 
-    public static CrmCandidateSet ForNote(QueuedCrmNote noteQueue)
+    public static CrmCandidateSet ForNote(QueuedCrmNote queuedNote)
     {
-        var binding = BuildBinding(noteQueue.AccountName, noteQueue.Phone, noteQueue.Match, noteQueue.AccountName, noteQueue.AccountId);
-        var note = BuildNoteCandidate(binding, noteQueue.Note, noteQueue.CreatedAt, "note");
+        var binding = BuildBinding(queuedNote.AccountName, queuedNote.Phone, queuedNote.Match, queuedNote.AccountName, queuedNote.AccountId);
+        var note = BuildNoteCandidate(binding, queuedNote.Note, queuedNote.CreatedAt, "note");
         var timeline = BuildTimelineCandidate(
             binding,
             note.Id,
             note.IdempotencyKey,
-            noteQueue.CreatedAt,
+            queuedNote.CreatedAt,
             "note",
             "phone",
             "Dialer note queued for CRM review",
