@@ -80,15 +80,7 @@ public sealed class CrmReviewQueue(DialerDataPaths paths, ICrmNoteSyncBridge not
                 return new CrmNoteSyncResult(false, false, "save_failed", "LOCAL_QUEUE_WRITE_FAILED", prepared.OperationKey ?? string.Empty);
             }
 
-            CrmNoteSyncResult result;
-            try
-            {
-                result = await noteBridge.SyncAsync(prepared, cancellationToken);
-            }
-            catch
-            {
-                result = new CrmNoteSyncResult(true, false, "review_required", "CRM_BRIDGE_UNEXPECTED_FAILURE", prepared.OperationKey ?? string.Empty);
-            }
+            var result = await SyncOrHoldForReviewAsync(prepared, cancellationToken);
             var updated = prepared with
             {
                 ReviewStatus = result.CrmSynced ? "synced" : "needs_review",
@@ -133,15 +125,7 @@ public sealed class CrmReviewQueue(DialerDataPaths paths, ICrmNoteSyncBridge not
             foreach (var note in current.Where(item => !string.Equals(item.SyncStatus, "synced", StringComparison.OrdinalIgnoreCase)).ToList())
             {
                 var prepared = CrmNoteIdentity.Prepare(note, paths.CrmNotesPath) with { LastSyncAttemptAt = DateTimeOffset.UtcNow };
-                CrmNoteSyncResult result;
-                try
-                {
-                    result = await noteBridge.SyncAsync(prepared, cancellationToken);
-                }
-                catch
-                {
-                    result = new CrmNoteSyncResult(true, false, "review_required", "CRM_BRIDGE_UNEXPECTED_FAILURE", prepared.OperationKey ?? string.Empty);
-                }
+                var result = await SyncOrHoldForReviewAsync(prepared, cancellationToken);
                 var updated = prepared with
                 {
                     ReviewStatus = result.CrmSynced ? "synced" : "needs_review",
@@ -158,6 +142,18 @@ public sealed class CrmReviewQueue(DialerDataPaths paths, ICrmNoteSyncBridge not
             return results;
         }
         finally { NoteGate.Release(); }
+    }
+
+    private async Task<CrmNoteSyncResult> SyncOrHoldForReviewAsync(QueuedCrmNote prepared, CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await noteBridge.SyncAsync(prepared, cancellationToken);
+        }
+        catch
+        {
+            return new CrmNoteSyncResult(true, false, "review_required", "CRM_BRIDGE_UNEXPECTED_FAILURE", prepared.OperationKey ?? string.Empty);
+        }
     }
 
     public async Task<IReadOnlyList<QueuedFollowUp>> LoadFollowUpsAsync(CancellationToken cancellationToken = default)
