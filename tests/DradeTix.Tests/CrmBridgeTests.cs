@@ -85,6 +85,20 @@ public class CrmBridgeTests
         Assert.Equal("CRM_BRIDGE_NOT_CONFIGURED", (await queue.BindCurrentIdentityAsync(Note)).IdentityBindingReason);
     }
 
+    [Fact]
+    public async Task ReviewQueueLeavesAnUnreadableFileAsItIs()
+    {
+        var paths = new DialerDataPaths(Directory.CreateTempSubdirectory().FullName, "http://127.0.0.1:5080/");
+        var queue = new CrmReviewQueue(paths);
+        await File.WriteAllTextAsync(paths.CrmFollowUpsPath, "[{\"Action\": \"Call back\"");
+        var followUp = new QueuedFollowUp("Hotel Bellavista", "REN-1001", "+39 06 1234 5678", "Send offer", "2026-12-20", "",
+            "", Note.CreatedAt, Note.Match);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => queue.QueueFollowUpAsync(followUp));
+        Assert.Equal("[{\"Action\": \"Call back\"", await File.ReadAllTextAsync(paths.CrmFollowUpsPath));
+        Assert.Empty(await queue.LoadFollowUpsAsync());
+    }
+
     sealed class BridgeFailingOn(string text) : ICrmNoteSyncBridge
     {
         public Task<CrmNoteIdentityCapture> CaptureIdentityAsync(QueuedCrmNote note, CancellationToken cancellationToken = default)

@@ -157,7 +157,7 @@ public sealed class CrmReviewQueue(DialerDataPaths paths, ICrmNoteSyncBridge not
     }
 
     public async Task<IReadOnlyList<QueuedFollowUp>> LoadFollowUpsAsync(CancellationToken cancellationToken = default)
-        => await ReadListAsync<QueuedFollowUp>(paths.CrmFollowUpsPath, cancellationToken);
+        => await ReadListAsync<QueuedFollowUp>(paths.CrmFollowUpsPath, cancellationToken, tolerateUnreadable: true);
 
     private async Task UpsertNoteAsync(QueuedCrmNote note, CancellationToken cancellationToken)
     {
@@ -218,7 +218,7 @@ public sealed class CrmReviewQueue(DialerDataPaths paths, ICrmNoteSyncBridge not
         }
     }
 
-    private static async Task<List<T>> ReadListAsync<T>(string path, CancellationToken cancellationToken)
+    private static async Task<List<T>> ReadListAsync<T>(string path, CancellationToken cancellationToken, bool tolerateUnreadable = false)
     {
         if (!File.Exists(path)) return [];
         try
@@ -227,7 +227,7 @@ public sealed class CrmReviewQueue(DialerDataPaths paths, ICrmNoteSyncBridge not
             var items = await JsonSerializer.DeserializeAsync<List<T>>(stream, JsonOptions, cancellationToken);
             return items ?? [];
         }
-        catch
+        catch when (tolerateUnreadable)
         {
             return [];
         }
