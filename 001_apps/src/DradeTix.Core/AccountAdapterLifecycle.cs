@@ -16,9 +16,10 @@ public sealed class AccountAdapterLifecycle
         _token = token;
         _resource = resource;
         _stop = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
+        Cancellation = _stop.Token;
     }
 
-    public CancellationToken Cancellation => _stop.Token;
+    public CancellationToken Cancellation { get; }
 
     public static void RequireCapabilities(
         AccountAdapterRequirements requirements,
@@ -53,6 +54,7 @@ public sealed class AccountAdapterLifecycle
     {
         if (Interlocked.Exchange(ref _closed, 1) != 0) return;
         _stop.Cancel();
+        _stop.Dispose();
         if (_resource is not null) await _resource.DisposeAsync().ConfigureAwait(false);
     }
 
